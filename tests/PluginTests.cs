@@ -20,7 +20,7 @@ namespace CreepyHallways.Tests
         [Fact]
         public void Loading_WritesTheConfig_LoadsTheSounds_AndPatchesTheRound()
         {
-            StartOfRound round = Loaded.NewRound(2, 1);
+            Loaded.NewRound(2, 1);
 
             string config = File.ReadAllText(Loaded.ConfigPath);
             Assert.Equal(16, Regex.Matches(config, @"^\w+ = ", RegexOptions.Multiline).Count);
@@ -180,6 +180,11 @@ namespace CreepyHallways.Tests
                 Loaded.Frame();
             }
 
+            // A host still waiting for its client would outlive the test.
+            if (!host.WaitForExit(10000))
+            {
+                host.Kill();
+            }
             string heard = Loaded.Output.ToString().Substring(mark);
             string played = await hostOutput;
             Assert.DoesNotContain("(4242.00", played);
