@@ -79,6 +79,7 @@ public static class Facility
         for (int i = 0; i < nodes.Length; i++)
         {
             float radius = new[] { 5f, 10f, 16f, 22f, 30f, 40f, 50f, 60f }[i / 12];
+            // Twelve nodes a ring, each ring turned a little against the last.
             float angle = i % 12 * (float)Math.PI / 6f + radius;
             nodes[i] = new GameObject("AI node " + i);
             nodes[i].transform.position = new Vector3(radius * (float)Math.Cos(angle), 0f, radius * (float)Math.Sin(angle));

@@ -83,7 +83,7 @@ namespace BepInEx.Configuration
     {
         private readonly string path;
         private readonly Dictionary<string, string> fromFile = new Dictionary<string, string>();
-        private readonly List<string[]> entries = new List<string[]>();
+        private readonly List<(string section, string key, string description, string defaultValue, string value)> entries = new List<(string, string, string, string, string)>();
 
         public ConfigFile(string path)
         {
@@ -121,7 +121,7 @@ namespace BepInEx.Configuration
                     // A value that doesn't parse falls back to the default, which is written back.
                 }
             }
-            entries.Add(new[] { section, key, description, Format(defaultValue), Format(value) });
+            entries.Add((section, key, description, Format(defaultValue), Format(value)));
             Save();
             return new ConfigEntry<T> { Value = value };
         }
@@ -129,15 +129,15 @@ namespace BepInEx.Configuration
         private void Save()
         {
             var lines = new List<string>();
-            foreach (IGrouping<string, string[]> section in entries.GroupBy(e => e[0]))
+            foreach (var section in entries.GroupBy(e => e.section))
             {
                 lines.Add("[" + section.Key + "]");
                 lines.Add("");
-                foreach (string[] entry in section)
+                foreach (var entry in section)
                 {
-                    lines.Add("## " + entry[2]);
-                    lines.Add("# Default value: " + entry[3]);
-                    lines.Add(entry[1] + " = " + entry[4]);
+                    lines.Add("## " + entry.description);
+                    lines.Add("# Default value: " + entry.defaultValue);
+                    lines.Add(entry.key + " = " + entry.value);
                     lines.Add("");
                 }
             }
