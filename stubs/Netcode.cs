@@ -241,6 +241,7 @@ namespace Unity.Netcode
 
         internal void Send(ulong to, string name, byte[] data)
         {
+            // A message to oneself goes through one's own handlers, as on a host that is also a client.
             if (to == LocalClientId)
             {
                 inbox.Enqueue((to, name, data));
