@@ -105,7 +105,7 @@ namespace CreepyHallways
             if (schedule.FollowUpTime > 0f && now >= schedule.FollowUpTime)
             {
                 schedule.FollowUpTime = -1f;
-                if (StartFootsteps(player, schedule.FollowUpFrom, true, Random.value < 0.5f))
+                if (walkers.Count < MaxWalkers && StartFootsteps(player, schedule.FollowUpFrom, true, Random.value < 0.5f))
                 {
                     MarkEvent(schedule);
                 }

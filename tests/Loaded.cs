@@ -56,6 +56,7 @@ namespace CreepyHallways.Tests
             Plugin.FootstepDistanceMin.Value = 10f;
             Plugin.FootstepDistanceMax.Value = 32f;
             Plugin.ShriekVolume.Value = 0.85f;
+            Plugin.FootstepsAfterShriekChance.Value = 0f;
             UnityEngine.Random.InitState(seed);
             Network.StartHost(0);
             StartOfRound round = Facility.Build(0, players);

@@ -100,7 +100,7 @@ namespace CreepyHallways.Tests
         [Fact]
         public void Footsteps_WalkFromAHiddenNodeStrideByStride_UntilSomeoneCouldSeeThem_AtMostTwoAtOnce()
         {
-            Loaded.NewRound(3, 3);
+            Loaded.NewRound(8, 3);
             Plugin.ShrieksEnabled.Value = false;
             var steps = new Dictionary<PhantomWalker, List<Vector3>>();
             int most = 0, seenAndGone = 0;
@@ -138,6 +138,16 @@ namespace CreepyHallways.Tests
                         steps[walkers.Single(w => Vector3.Distance(w.transform.position, at) < 0.001f)].Add(at);
                     }
                 }
+            }
+
+            // Footsteps that follow a shriek keep to the cap too; with eight players, shrieks come
+            // while other players' walkers fill it.
+            Plugin.ShrieksEnabled.Value = true;
+            Plugin.FootstepsAfterShriekChance.Value = 1f;
+            for (int frame = 0; frame < 300f / Loaded.Step; frame++)
+            {
+                Loaded.Frame();
+                most = Math.Max(most, Object.FindObjectsOfType<PhantomWalker>().Length);
             }
 
             Assert.True(seenAndGone > 0);
