@@ -47,7 +47,7 @@ namespace CreepyHallways
                 // toward the tail along a power curve of the remaining progress.
                 float f = p < attack ? Lerp(baseFreq, peak, SmoothStep(p / attack)) : Lerp(peak, tail, (float)Math.Pow((p - attack) / (1f - attack), 1.8d));
                 if (p > lateFreq) f *= 1.25f;
-                double fm = 1d + 0.02d * Math.Sin(8.168140899333462d * time + offset) + 0.015d * Math.Sin(18.2212373908208d * time);
+                double fm = 1d + 0.02d * Math.Sin(TwoPi * 1.3d * time + offset) + 0.015d * Math.Sin(TwoPi * 2.9d * time);
                 double am = 1d + wobbleDepth * (0.3 + 0.7 * p) * Math.Sin(TwoPi * wobbleFreq * time);
                 double instFreq = f * fm * am;
                 // Phases are accumulated per sample instead of computed from time, so a changing
