@@ -35,7 +35,7 @@ namespace CreepyHallways
             float noise = Range(rng, 0.15f, 0.35f);
             // When this draw gives 2, the late pitch jump is never reached because progress stays
             // below 1.
-            float lateFreq = rng.NextDouble() < 0.5 ? Range(rng, 0.4f, 0.7f) : 2f;
+            float lateJumpAt = rng.NextDouble() < 0.5 ? Range(rng, 0.4f, 0.7f) : 2f;
 
             double offset = rng.NextDouble() * TwoPi, phase1 = 0, phase2 = 0, phase3 = 0, phase4 = 0;
             float lp = 0f, n1 = 0f, n2 = 0f;
@@ -46,7 +46,7 @@ namespace CreepyHallways
                 // Pitch glides from base to peak over the attack with an S-curve, then falls
                 // toward the tail along a power curve of the remaining progress.
                 float f = p < attack ? Lerp(baseFreq, peak, SmoothStep(p / attack)) : Lerp(peak, tail, (float)Math.Pow((p - attack) / (1f - attack), 1.8d));
-                if (p > lateFreq) f *= 1.25f;
+                if (p > lateJumpAt) f *= 1.25f;
                 double fm = 1d + 0.02d * Math.Sin(TwoPi * 1.3d * time + offset) + 0.015d * Math.Sin(TwoPi * 2.9d * time);
                 double am = 1d + wobbleDepth * (0.3 + 0.7 * p) * Math.Sin(TwoPi * wobbleFreq * time);
                 double instFreq = f * fm * am;
@@ -93,7 +93,7 @@ namespace CreepyHallways
             float scrape = Range(rng, 0.12f, 0.3f);
 
             double phase = 0, scrapePhase = 0;
-            float n1 = 0f, n2 = 0f, scrapeHp = 0f;
+            float n1 = 0f, n2 = 0f, scrapeLp = 0f;
             for (int i = 0; i < n; i++)
             {
                 float t = (float)i / SampleRate;
@@ -115,8 +115,8 @@ namespace CreepyHallways
                     scrapePhase += thudFreq * 1.3d / SampleRate;
                     rub = ((float)Math.Sin(TwoPi * scrapePhase) * 0.35f + (n1 - n2) * 0.4f) * (float)Math.Exp(-u * 70f);
                 }
-                scrapeHp += (raw - scrapeHp) * 0.05f;
-                float scraping = t > 0.015f ? scrapeHp * scrape * (float)Math.Exp(-(t - 0.015f) * 20f) : 0f;
+                scrapeLp += (raw - scrapeLp) * 0.05f;
+                float scraping = t > 0.015f ? scrapeLp * scrape * (float)Math.Exp(-(t - 0.015f) * 20f) : 0f;
 
                 samples[i] = thud + click + rub + scraping;
             }
