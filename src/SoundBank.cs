@@ -120,7 +120,7 @@ namespace CreepyHallways
         private static AudioClip ToClip(string name, float[] samples)
         {
             // Mono, 44100 Hz, not streamed; the sample count sets the clip length.
-            AudioClip clip = AudioClip.Create(name, samples.Length, 1, 44100, false);
+            AudioClip clip = AudioClip.Create(name, samples.Length, 1, Synth.SampleRate, false);
             clip.SetData(samples, 0);
             return clip;
         }
