@@ -164,10 +164,10 @@ namespace CreepyHallways
                 }
                 // Each writer is disposed in finally because the Temp allocation must be freed
                 // even if sending throws.
-                FastBufferWriter writer = new FastBufferWriter(payload.Length, Unity.Collections.Allocator.Temp, -1);
+                FastBufferWriter writer = new FastBufferWriter(payload.Length, Unity.Collections.Allocator.Temp);
                 try
                 {
-                    writer.WriteBytesSafe(payload, payload.Length, 0);
+                    writer.WriteBytesSafe(payload, payload.Length);
                     // ReliableSequenced keeps steps arriving in the order they were sent.
                     nm.CustomMessagingManager.SendNamedMessage(message, client, writer, NetworkDelivery.ReliableSequenced);
                 }
@@ -182,12 +182,12 @@ namespace CreepyHallways
         {
             // Too-short payloads are dropped so the fixed-offset reads after this never run off
             // the end.
-            if (senderClientId != 0uL || reader.Length - reader.Position < size)
+            if (senderClientId != 0 || reader.Length - reader.Position < size)
             {
                 return null;
             }
             byte[] data = new byte[size];
-            reader.ReadBytesSafe(ref data, size, 0);
+            reader.ReadBytesSafe(ref data, size);
             return data;
         }
 
